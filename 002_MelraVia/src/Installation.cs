@@ -182,7 +182,7 @@ namespace MelraVia
         /// manager or service cannot be opened, the query fails or the first field is not 16. Both
         /// handles are closed on every path.
         /// </summary>
-        private static int[] MachineState()
+        internal static int[] MachineState()
         {
             IntPtr scm = OpenSCManager(null, null, 0x0001);
             if (scm == IntPtr.Zero) return null;
