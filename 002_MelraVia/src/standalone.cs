@@ -69,8 +69,8 @@ internal sealed class Standalone : IDisposable
     readonly Traffic traffic = new();
     readonly Stopwatch clock = Stopwatch.StartNew();
     /// <summary>
-    /// Last response that passed the Valid and Empty check; null before any response or after a
-    /// rejected one.
+    /// Last response that passed the Valid check; null before any response or after a rejected
+    /// one.
     /// </summary>
     ProfileState state;
     /// <summary>
@@ -229,9 +229,9 @@ internal sealed class Standalone : IDisposable
         // A "stopped" reason is reported to the panel at once, not only on the next Read.
         if (error == "stopped")
             panel.ProfileServiceLost(true, true);
-        // Only responses that are both Valid and Empty are kept; anything else clears state, so
-        // Read shows the no-state view.
-        state = response is { Valid: true, Empty: true }
+        // Only Valid responses are kept; anything else clears state, so Read shows the no-state
+        // view.
+        state = response is { Valid: true }
             ? response : null;
         if (state != null) panel.ProfileServiceResponded();
         update();
