@@ -535,6 +535,6 @@ internal static class Package
 {
 	internal const string OperatorKey = @"Software\MelraVia";
 	internal const string Product = "{6FF5154C-4DC5-DCA1-3084-CA3D580D80D2}";
-	internal const string Hash = "6C6A268D9698BF77F80F6C4A587B061321DA01104924DA11301ED84DA8BE37D9";
+	internal const string Hash = "D996D714BACF03E528CE69862FC172466B7E7AFDACDA8796A1C92F7B560113BA";
 	internal const string Version = "0.1.14";
 }
