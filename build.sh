@@ -5,5 +5,6 @@ cd "$(dirname "$0")"
 mkdir -p stubs/bin
 gcc -shared -fPIC -O2 -o stubs/bin/libwinapi.so stubs/winapi.c
 dotnet build tests/Tests.csproj
-MONO_IOMAP=all xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+MONO_IOMAP=all xvfb-run -a mono "${packages%/}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
   tests/bin/Debug/net48/Tests.dll -noshadow "$@"
