@@ -8,7 +8,6 @@
  * reports the state held in WINAPI_STUB_SERVICE ("state pid"); unset means no service.
  */
 #define _GNU_SOURCE
-#include <signal.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -24,7 +23,7 @@ typedef int (*Handler)(void *context, unsigned int message, unsigned int record)
 int SetDefaultDllDirectories(unsigned int flags) { return 1; }
 void *GetShellWindow(void) { return NULL; }
 unsigned int GetWindowThreadProcessId(void *window, unsigned int *pid) { return 0; }
-void *OpenProcess(unsigned int access, int inherit, int pid) { return pid > 0 && kill(pid, 0) == 0 ? (void *)(intptr_t)pid : NULL; }
+void *OpenProcess(unsigned int access, int inherit, int pid) { return NULL; }
 int CloseHandle(void *handle) { return 1; }
 int OpenProcessToken(void *process, unsigned int access, void **token) { return 0; }
 
