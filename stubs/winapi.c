@@ -12,7 +12,9 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <errno.h>
 #include <sys/socket.h>
+#include <time.h>
 #include <unistd.h>
 
 typedef uint16_t wchar16;
@@ -138,9 +140,14 @@ int MsiInstallProduct(const wchar16 *package, const wchar16 *properties)
 	fclose(file);
 	if (!code[0]) return 1620;
 	report(0x0B, NULL, 2, 1);
-	/* Each action takes a moment, as a real install does, so a cancel can arrive during it. */
-	for (int i = 0; i < 8 && usleep(200000) == 0; i++)
+	/* Each action takes a moment, as a real install does, so a cancel can arrive during it. The
+	 * pause resumes after the signals that Mono's runtime sends to its threads. */
+	for (int i = 0; i < 8; i++)
+	{
+		struct timespec pause = { 0, 200000000 };
+		while (nanosleep(&pause, &pause) == -1 && errno == EINTR);
 		if (report(0x08, actions[i], 0, 0) == 2 || report(0x0A, NULL, 2, i + 1) == 2) return 1602;
+	}
 	for (int i = 0; i < 8; i++)
 		if (!installed[i][0] || strcmp(installed[i], code) == 0) { strcpy(installed[i], code); break; }
 	narrow(properties, last, sizeof last);
