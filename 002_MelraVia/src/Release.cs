@@ -81,7 +81,9 @@ internal sealed class Release
         return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
     }
 
-    internal bool Ready() => File.Exists(Package) && new FileInfo(Package).Length == Size && Hash(Package) == Digest;
+    bool Matches(string file) => File.Exists(file) && new FileInfo(file).Length == Size && Hash(file) == Digest;
+
+    internal bool Ready() => Matches(Package);
 
     /// <summary>
     /// Downloads into a partial file, reporting whole percents, and renames it only when its size
@@ -109,7 +111,7 @@ internal sealed class Release
                     if (percent != reported) progress.Report(reported = percent);
                 }
             }
-            if (new FileInfo(partial).Length != Size || Hash(partial) != Digest) throw new InvalidDataException();
+            if (!Matches(partial)) throw new InvalidDataException();
             File.Delete(Package);
             File.Move(partial, Package);
         }
