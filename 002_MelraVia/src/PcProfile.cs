@@ -33,10 +33,9 @@ internal sealed class PcProfile : IDisposable
         panel.ProfileName.Text = Running ? "Этот ПК подключён" : "Этот ПК не подключён";
         panel.ProfileAction.Content = Running ? "Отключить" : "Подключить";
         panel.ProfileAction.IsEnabled = true;
-        var working = new Row("Работает", Tone.Good);
         return new()
         {
-            Service = working,
+            Service = new("Работает", Tone.Good),
             Edge = Running ? new("На связи", Tone.Good) : new("Не подключён", Tone.Quiet),
             Head = Running ? new("ПК подключён", Tone.Good) : new("ПК не подключён", Tone.Quiet),
             HasReports = true,
