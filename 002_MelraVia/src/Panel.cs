@@ -981,10 +981,11 @@ public partial class Panel : Window {
         // Чтение кода ограничено пятью секундами.
         var read = Task.Run(payment.ReadCode);
         // Gives up after five seconds, which leads to the "hardware" result below.
-        code = await Task.WhenAny(read, Task.Delay(5000)) == read ? await read : null;
+        var current = await Task.WhenAny(read, Task.Delay(5000)) == read ? await read : null;
         if (id != request) {
             return;
         }
+        code = current;
         // Смена кода при фоновой проверке показывает проверку заново.
         if (automaticIssue && code != previousCode) {
             BeginPaymentCheck(op);
