@@ -53,10 +53,10 @@ internal static class Setup
 			// Only no arguments or exactly "/quiet" pass. "/quiet x" or "/passive" both return 87.
 			quiet = args.Length == 1 && args[0] == "/quiet";
 			if (!quiet && args.Length != 0) return 87;
-			// Despite its name, this holds the Administrators group SID. Install later grants it
-			// full control of the unpack folder.
-			SecurityIdentifier owner = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-			if (!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(owner)) return Report(5, "Для установки службы требуются права администратора.");
+			// The Administrators group SID. Install later grants it full control of the unpack
+			// folder.
+			SecurityIdentifier administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+			if (!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(administrators)) return Report(5, "Для установки службы требуются права администратора.");
 			string root = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 			SecurityIdentifier desktop = DesktopUser();
 			if (desktop == null) return Report(5, "Не удалось определить владельца. Откройте установщик из рабочего стола Windows.");
@@ -65,11 +65,11 @@ internal static class Setup
 			Func<SecurityIdentifier> current = DesktopUser;
 			// A value in the desktop user's Run key counts as a per-user copy. Setup stops with
 			// 1638 and asks the user to remove that copy first.
-			if (Registry.GetValue(@"HKEY_USERS\" + desktop.Value + @"\Software\Microsoft\Windows\CurrentVersion\Run", "MelraVia", null) != null) return Report(0x0666, "Закройте ГудСеть и удалите прежнюю пользовательскую версию через «Установленные приложения». Затем повторите запуск.");
+			if (Registry.GetValue(@"HKEY_USERS\" + desktop.Value + @"\Software\Microsoft\Windows\CurrentVersion\Run", "MelraVia", null) != null) return Report(1638, "Закройте ГудСеть и удалите прежнюю пользовательскую версию через «Установленные приложения». Затем повторите запуск.");
 			// Level 2 turns off Windows Installer's own dialogs. Progress is then shown only by
 			// SetupProgress, or not at all in quiet mode.
 			MsiSetInternalUI(2, IntPtr.Zero);
-			if (!dotNet) return Report(0x0661, "Требуется .NET Framework 4.8. Установите обновления Windows и повторите запуск.");
+			if (!dotNet) return Report(1633, "Требуется .NET Framework 4.8. Установите обновления Windows и повторите запуск.");
 			// Refuses to place the lock file and unpack folder under Program Files when that
 			// folder is a junction or symbolic link.
 			if ((File.GetAttributes(root) & FileAttributes.ReparsePoint) != 0) return 5;
@@ -114,10 +114,10 @@ internal static class Setup
 				{
 					Application.EnableVisualStyles();
 					using (var progress = new SetupProgress())
-						result = progress.Run(() => Install(root, options, digest, owner, desktop, current, saved, progress));
+						result = progress.Run(() => Install(root, options, digest, administrators, desktop, current, saved, progress));
 				}
 				else
-					result = Install(root, options, digest, owner, desktop, current, saved, null);
+					result = Install(root, options, digest, administrators, desktop, current, saved, null);
 				// Maps Windows Installer and setup codes to messages. 3010 appears because Install
 				// passes REBOOT=ReallySuppress, so a needed restart is reported rather than
 				// performed.
@@ -143,7 +143,7 @@ internal static class Setup
 		catch (Exception)
 		{
 			// Any unexpected exception, including a failed unpack or registry write, ends as 1603.
-			return Report(0x0643, "Не удалось подготовить или завершить установку. Проверьте права и свободное место на диске.");
+			return Report(1603, "Не удалось подготовить или завершить установку. Проверьте права и свободное место на диске.");
 		}
 	}
 
@@ -233,7 +233,7 @@ internal static class Setup
 	/// several points, so a request made before Windows Installer starts ends with 1602 without
 	/// installing. The finally block deletes the unpacked package and its folder on every path.
 	/// </summary>
-	private static int Install(string root, string options, string digest, SecurityIdentifier owner, SecurityIdentifier desktop, Func<SecurityIdentifier> current, string saved, SetupProgress progress)
+	private static int Install(string root, string options, string digest, SecurityIdentifier administrators, SecurityIdentifier desktop, Func<SecurityIdentifier> current, string saved, SetupProgress progress)
 	{
 		if (progress != null && progress.CancellationRequested) return 1602;
 		// State 5 means the product is already installed. The reinstall properties make Windows
@@ -244,7 +244,7 @@ internal static class Setup
 		// Drops inheritance from Program Files, so only the two rules added below apply to the
 		// folder and its files.
 		security.SetAccessRuleProtection(true, false);
-		foreach (SecurityIdentifier identity in new[] { owner, new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null) })
+		foreach (SecurityIdentifier identity in new[] { administrators, new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null) })
 			security.AddAccessRule(new FileSystemAccessRule(identity, FileSystemRights.FullControl,
 				InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
 		// The random 32-digit name keeps the folder unique. If it somehow exists, Install stops
@@ -475,13 +475,13 @@ internal sealed class SetupProgress : Form
 		}
 		if (type == 0x08)
 		{
-			var parts = new System.Text.StringBuilder(128);
-			uint length = (uint)parts.Capacity;
+			var action = new System.Text.StringBuilder(128);
+			uint length = (uint)action.Capacity;
 			// An action name longer than 128 characters makes the call fail, so the phase stays as
 			// it was.
-			if (MsiRecordGetString(record, 1, parts, ref length) == 0)
+			if (MsiRecordGetString(record, 1, action, ref length) == 0)
 			{
-				switch (parts.ToString())
+				switch (action.ToString())
 				{
 					case "FindRelatedProducts":
 					case "AppSearch":
