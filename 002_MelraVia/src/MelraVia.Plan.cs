@@ -161,9 +161,9 @@ namespace MelraVia
         /// </summary>
         static string Compact(long bytes)
         {
-            var digits = bytes >= 1000000000 ? 100000 : 100;
-            var tail = bytes < 1000000 || bytes % digits == 0 ? "" : "≈";
-            return tail + Size(bytes);
+            var unit = bytes >= 1000000000 ? 100000 : 100;
+            var approximate = bytes < 1000000 || bytes % unit == 0 ? "" : "≈";
+            return approximate + Size(bytes);
         }
         /// <summary>
         /// A volume of 1,000,000 bytes or more shows the rounded and exact forms together.
@@ -182,9 +182,9 @@ namespace MelraVia
             if (bytes < 1000000)
                 return bytes.ToString("N0", culture) + " Б";
             var giga = bytes >= 1000000000;
-            var digits = giga ? 100000 : 100;
-            var rounded = bytes / digits;
-            var value = (decimal)rounded / 10000m;
+            var unit = giga ? 100000 : 100;
+            var rounded = bytes / unit;
+            var value = rounded / 10000m;
             return value.ToString("#,0.####", culture) + (giga ? " ГБ" : " МБ");
         }
     }

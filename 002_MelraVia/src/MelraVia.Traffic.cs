@@ -121,10 +121,10 @@ namespace MelraVia
         {
             lock (flows)
             {
-                Flow value;
-                if (!flows.TryGetValue(id, out value)) return;
+                Flow flow;
+                if (!flows.TryGetValue(id, out flow)) return;
                 flows.Remove(id);
-                if (value.Stage == Stage.Active) Sample(now, true);
+                if (flow.Stage == Stage.Active) Sample(now, true);
                 // A disconnect is recorded as Transfer, so Read reports it within its 15 s window.
                 last = Stage.Transfer;
                 ended = now;

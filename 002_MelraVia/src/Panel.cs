@@ -269,11 +269,11 @@ public partial class Panel : Window {
         // The list is rebuilt from scratch with two TextBlocks per client: a bold title and a
         // muted detail line.
         Clients.Children.Clear();
-        foreach (var o in state.Clients) {
+        foreach (var client in state.Clients) {
             Clients.Children.Add(new TextBlock {
-                Text = o.Title, FontWeight = FontWeights.SemiBold,
+                Text = client.Title, FontWeight = FontWeights.SemiBold,
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 3, 0, 0) });
-            Clients.Children.Add(new TextBlock { Text = o.Detail,
+            Clients.Children.Add(new TextBlock { Text = client.Detail,
                 Style = (Style)Resources["Muted"], TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 3, 0, 3) });
         }

@@ -215,9 +215,9 @@ namespace MelraVia
             var standalone = false;
             // Only no arguments, a lone --tray or a lone --exit is accepted; anything else returns
             // at once.
-            var arg = args.Length == 1 && args[0] == "--tray";
+            var trayOnly = args.Length == 1 && args[0] == "--tray";
             var exit = args.Length == 1 && args[0] == "--exit";
-            if (args.Length > 0 && !arg && !exit) return;
+            if (args.Length > 0 && !trayOnly && !exit) return;
             string scope;
             // The upper-cased base directory is hashed, so each install gets its own event names
             // and paths that differ only in case give the same scope.
@@ -240,7 +240,7 @@ namespace MelraVia
                     {
                         // A plain launch asks the running copy to open its panel; --tray launches
                         // stay silent.
-                        if (!arg) showing.Set();
+                        if (!trayOnly) showing.Set();
                         return;
                     }
                     // Explicit shutdown keeps the app running with no windows open until Exit is
@@ -258,7 +258,7 @@ namespace MelraVia
                             (_, timedOut) => app.Dispatcher.BeginInvoke((Action)tray.Exit),
                             null, Timeout.Infinite, true);   // один, чтобы покинуть интерфейс
                         // The panel opens on startup unless the app was launched with --tray.
-                        app.Startup += (_, e) => { if (!arg) tray.Open(); };
+                        app.Startup += (_, e) => { if (!trayOnly) tray.Open(); };
                         app.Run();
                         // Unregistered after Run returns, so no callback posts to the stopped
                         // dispatcher before the tray is disposed.

@@ -237,28 +237,28 @@ internal sealed class Standalone : IDisposable
         update();
     }
 
-    void DisplayOptions(ProfileState v)
+    void DisplayOptions(ProfileState profile)
     {
-        var o = v?.Options;
-        var show = o is { Length: > 0 };
+        var options = profile?.Options;
+        var show = options is { Length: > 0 };
         panel.Options.Visibility = show
             ? Visibility.Visible : Visibility.Collapsed;
         if (!show) return;
         // One column per option plus one more; two options give three columns.
-        panel.Options.Columns = o.Length + 1;
+        panel.Options.Columns = options.Length + 1;
         var index = 0;
         foreach (var button in
             new[] { panel.FirstChannel, panel.SecondChannel })
         {
             // Only two buttons exist, so options after the second get no button.
-            var option = o.ElementAtOrDefault(index++);
+            var option = options.ElementAtOrDefault(index++);
             button.Visibility = option == null
                 ? Visibility.Collapsed : Visibility.Visible;
             button.Tag = option;
             if (option == null) continue;
             // The check mark and Notice background go only to the option that matches the profile
             // ID and has been saved; that button is disabled.
-            var current = option.ID == v.ID && v.Saved;
+            var current = option.ID == profile.ID && profile.Saved;
             button.Content = (current ? "✓ " : "") + option.Name;
             button.IsEnabled = !changing && !current;
             button.SetResourceReference(Control.BackgroundProperty,
@@ -266,7 +266,7 @@ internal sealed class Standalone : IDisposable
         }
         // A selected profile can still require a failed choice to be retried,
         // so this deliberately does not depend on the main ready state.
-        panel.Probe.IsEnabled = !changing && v.ID != 0 && !v.Active;
+        panel.Probe.IsEnabled = !changing && profile.ID != 0 && !profile.Active;
     }
 
     internal Status Read()
@@ -276,40 +276,40 @@ internal sealed class Standalone : IDisposable
         // and now 3600 give 2600 and a lapse.
         var lapsed = !system
             && (service == null || service.HasExited) || now - last > 2500;
-        var v = lapsed ? null : state;
+        var profile = lapsed ? null : state;
         // A dropped or inactive profile closes any open traffic session once and resets live.
-        if (v is not { Active: true } && live != 0)
+        if (profile is not { Active: true } && live != 0)
         {
             traffic.Disconnect(live, now);
             live = 0;
         }
-        DisplayOptions(v);
+        DisplayOptions(profile);
         if (pc != null)
         {
             // With enrollment, pc renders the whole status while a state is present; otherwise it
             // is disposed and the generic view follows.
-            if (v != null) return pc.Read(panel);
+            if (profile != null) return pc.Read(panel);
             pc.Dispose();
         }
         var lost = system && error == "stopped";
-        panel.ProfileName.Text = v == null
-            ? lost ? "Служба остановлена" : "Ожидаем службу" : v.Blocked
-                ? "Профиль недоступен" : v.ID == 0
-                ? v.Empty ? "Профили не выданы" : "Выберите канал"
-                : "Профиль " + v.ID + " · ревизия " + v.Revision;
+        panel.ProfileName.Text = profile == null
+            ? lost ? "Служба остановлена" : "Ожидаем службу" : profile.Blocked
+                ? "Профиль недоступен" : profile.ID == 0
+                ? profile.Empty ? "Профили не выданы" : "Выберите канал"
+                : "Профиль " + profile.ID + " · ревизия " + profile.Revision;
         if (!system)
             panel.ProfileTitle.Text = "Локальный стенд"
-                + (v?.Paid == true
-                    ? v.Product == "net" ? " · TorreRio"
+                + (profile?.Paid == true
+                    ? profile.Product == "net" ? " · TorreRio"
                         : " · Два в одном" : "");
-        panel.ProfileAction.IsEnabled = !changing && v != null && v.ID != 0;
+        panel.ProfileAction.IsEnabled = !changing && profile != null && profile.ID != 0;
         // Ready offers the disconnect label; a selected profile, or a non-zero ID with a pending
         // error, offers retry; everything else offers connect.
         panel.ProfileAction.Content = changing ? "Подождите…"
-            : v?.Ready == true ? "Отключить"
-            : v?.Selected == true || v is { ID: > 0 } && !string.IsNullOrEmpty(error)
+            : profile?.Ready == true ? "Отключить"
+            : profile?.Selected == true || profile is { ID: > 0 } && !string.IsNullOrEmpty(error)
             ? "Повторить" : "Подключить";
-        if (v == null)
+        if (profile == null)
         {
             // Still connecting means no reply yet and either not lapsed, or in system mode a query
             // still in flight after the 2.5 seconds have passed.
@@ -338,21 +338,21 @@ internal sealed class Standalone : IDisposable
         var status = traffic.Read(last, new("Работает", Tone.Good));
         status.IsLab = !system;
         status.HasReports = true;
-        if (v.Ready)
+        if (profile.Ready)
         {
             status.Edge = new("На связи", Tone.Good);
             status.Channel = new("Проверен", Tone.Good);
-            if (!v.Active) status.Head = new("Подключено", Tone.Good);
-            status.Hint = v.Active
+            if (!profile.Active) status.Head = new("Подключено", Tone.Good);
+            status.Hint = profile.Active
                 ? "Проверяем обмен с локальной целью. Сеть компьютера не меняется."
                 : "Проверка завершена. Отправлено и получено по 1 МиБ. Профиль подключён.";
             // A one-channel profile has no change boundary. Keep the more
             // specific running instruction only for an actual transition.
-            if (v.Active)
+            if (profile.Active)
             {
                 // The hint about a channel change stopping the transfer is shown only when there
                 // are at least two options.
-                if (v.Options?.Length > 1)
+                if (profile.Options?.Length > 1)
                     status.Hint = "Идёт обмен с локальной целью. Смена канала остановит передачу.";
             }
         }
@@ -362,16 +362,16 @@ internal sealed class Standalone : IDisposable
             status.Hint = "Подключите профиль для проверки на этом компьютере. Интернет не используется.";
             // The no-profile and probed hints override the generic one, and any reason matched
             // below overrides both.
-            if (v.ID == 0)
+            if (profile.ID == 0)
                 status.Hint = "Выберите канал. TorreRio проверит и сохранит выбор. Для передачи нажмите «Подключить».";
-            if (v.Probed)
+            if (profile.Probed)
             {
                 status.Channel = new("На связи", Tone.Good);
                 status.Hint = "Право и защищённое соединение с каналом проверены. Передача начнётся после подключения.";
             }
             // The state's own Reason wins; the last pipe error is used only when Reason is empty,
             // and unknown values keep the hints above.
-            switch (string.IsNullOrEmpty(v.Reason) ? error : v.Reason)
+            switch (string.IsNullOrEmpty(profile.Reason) ? error : profile.Reason)
             {
                 case "recipient":
                     status.Head = new("Нет доступа", Tone.Bad);
@@ -380,9 +380,9 @@ internal sealed class Standalone : IDisposable
                 case "withdrawn":
                 case "delivery":
                     status.Head = new("Нет профиля", Tone.Bad);
-                    // The withdrawn text depends on v.Reason alone, so a "withdrawn" coming from
-                    // error alone gets the delivery text.
-                    status.Hint = (v.Reason == "withdrawn"
+                    // The withdrawn text depends on profile.Reason alone, so a "withdrawn" coming
+                    // from error alone gets the delivery text.
+                    status.Hint = (profile.Reason == "withdrawn"
                         ? "Профиль отозван." : "Актуальность профиля не подтверждена.")
                         + " Дождитесь новой выдачи.";
                     break;
@@ -403,7 +403,7 @@ internal sealed class Standalone : IDisposable
                 or "missing" or "paused" or "unconfirmed" or "proof":
                     status.Head = new("Нет доступа", Tone.Bad);
                     status.Hint = AccessMessage(
-                        string.IsNullOrEmpty(v.Reason) ? error : v.Reason);
+                        string.IsNullOrEmpty(profile.Reason) ? error : profile.Reason);
                     break;
                 case "edge":
                     status.Describe(Stage.Edge, false);
@@ -412,7 +412,7 @@ internal sealed class Standalone : IDisposable
                 case "channel":
                     status.Head = new("Нет связи", Tone.Bad);
                     status.Channel = new("Недоступен", Tone.Bad);
-                    status.Hint = v.ID == 0
+                    status.Hint = profile.ID == 0
                         ? "Канал недоступен. Нажмите на его название для повтора или выберите другой."
                         : "Канал недоступен. Нажмите «Проверить» или выберите другой канал.";
                     break;
